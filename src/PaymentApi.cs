@@ -287,7 +287,7 @@ namespace Resto.Front.Api.SolvaniaPugin
             decimal? sum,
             decimal resultSum,
             string type,
-            OrderDetails order_details,
+            OrderDetails details,
             out string error)
         {
             // sum is sent negated, e.g. 100 becomes -100. A null sum stays null and is therefore
@@ -300,7 +300,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                     sum = sum == null ? (decimal?) null : -sum,
                     result_sum = resultSum,
                     type,
-                    order_details = order_details
+                    order_details = details
                 }, $"/client-cards/transaction/{Properties.Settings.Default.project_id}",
                 out error);
 

@@ -6,8 +6,6 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
-using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Exceptions;

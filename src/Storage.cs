@@ -60,11 +60,6 @@ namespace Resto.Front.Api.SolvaniaPugin
         }
     }
 
-    public interface IStorageItem
-    {
-        Guid orderId { get; set; }
-    }
-
     /// <summary>
     /// Per-order records stored in one file. Several records may share an orderId, and GetData
     /// returns the last one.
