@@ -80,7 +80,6 @@ namespace SolvaniaServer
             var path = request.Url.AbsolutePath.TrimEnd('/');
             var body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
             var json = body.Trim().StartsWith("{") ? JObject.Parse(body) : new JObject();
-            Requests.Add(path);
             log.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery}");
 
             int status;
@@ -97,8 +96,10 @@ namespace SolvaniaServer
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
+            context.Response.KeepAlive = false;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
+            Requests.Add(path);
         }
 
         (int, object) Route(HttpListenerRequest request, string path, JObject json)
