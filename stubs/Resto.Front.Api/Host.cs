@@ -18,6 +18,7 @@ using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.Host
 {
+    /// <summary>A menu product; its category is a nameless Product that only carries a name.</summary>
     public class Product : IProduct, IProductCategory
     {
         public Product(string number, string name, decimal price, string category = null)
