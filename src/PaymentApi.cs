@@ -53,7 +53,7 @@ namespace Resto.Front.Api.SolvaniaPugin
             string ret = GET($"/client/info/" +
                              $"{Properties.Settings.Default.project_id}?type=" +
                              $"{type}&value=" +
-                             $"{identifier}&id=" +
+                             $"{Uri.EscapeDataString(identifier)}&id=" +
                              $"{Guid.NewGuid()}" +
                              $"&restaurant_id=" +
                              $"{restaurant.DepartmentId}" +
@@ -114,6 +114,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                 if (stream != null)
                 {
                     var er = new StreamReader(stream).ReadToEnd();
+                    ex.Response.Close();
                     PluginContext.Log.Info(er);
                     error = er;
 
@@ -175,6 +176,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                 if (stream != null)
                 {
                     var er = new StreamReader(stream).ReadToEnd();
+                    ex.Response.Close();
                     PluginContext.Log.Info(er);
                     error = er;
 

@@ -61,13 +61,14 @@ namespace Tests
         [Fact]
         public void GuestIsFoundByPhoneAndByCard()
         {
-            Input.Add("phone 79990000002", "card 2000000000017");
+            Input.Add("phone 79990000002", "card 2000000000017", "phone +79990000007");
 
             var byPhone = Plugin.FindClient(Host, out var identifier, out var type);
             Assert.Equal(("Игорь", "79990000002", "phone"), (byPhone.name, identifier, type));
 
             var byCard = Plugin.FindClient(Host, out identifier, out type);
             Assert.Equal(("Анна", "2000000000017", "card"), (byCard.name, identifier, type));
+            Assert.Equal("Плюс", Plugin.FindClient(Host, out _, out _).name);
         }
 
         [Fact]
