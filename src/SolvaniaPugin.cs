@@ -112,7 +112,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                 }
 
                 var data = Storage.GetData(order.Id);
-                data.bonus = Helper.GetMaxBonusSum(order.ResultSum, client.client_cards.FirstOrDefault());
+                data.bonus = Helper.GetMaxBonusSum(PluginContext.Operations.GetOrderById(order.Id).ResultSum, client.client_cards.FirstOrDefault());
                 os.AddExternalPaymentItem(data.bonus, false, null, null, os.GetActivePaymentTypes(PluginName).First(),
                     PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
             }

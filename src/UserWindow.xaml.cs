@@ -54,9 +54,9 @@ namespace Resto.Front.Api.SolvaniaPugin
 
         void UpdateDataContext()
         {
-            var sum = _order.ResultSum;
+            var sum = PluginContext.Operations.GetOrderById(_order.Id).ResultSum;
             var bonus =  data.client_cards.FirstOrDefault()?.amount ?? 0;
-            var maxBonus =  Helper.GetMaxBonusSum(_order.ResultSum, data.client_cards.FirstOrDefault());
+            var maxBonus =  Helper.GetMaxBonusSum(sum, data.client_cards.FirstOrDefault());
             
             var message = data.client_cards.FirstOrDefault()?.notification_text;
             // A gift counts as due only when some article has remaining_orders exactly 0. A
