@@ -92,11 +92,11 @@ namespace Resto.Front.Api.SolvaniaPugin
         /// the card balance, so at least 1 unit is always left to pay, and a negative value is
         /// raised to 0 before the balance cap. For example, with result_sum 1000, 30%,
         /// max_write_bonus 500 and amount 250: min(300, 999, 500) = 300, max(300, 0) = 300,
-        /// min(250, 300) = 250. A null percent or a null max gives 0.
+        /// min(250, 300) = 250. A null percent, a null max or a null card gives 0.
         /// </summary>
         internal static decimal GetMaxBonusSum(decimal result_sum, ClientCard clientCard)
         {
-            return Math.Min(clientCard.amount,
+            return Math.Min(clientCard?.amount ?? 0,
                 Math.Max(
                     Math.Min(Math.Truncate(result_sum * (clientCard?.max_write_bonus_percent ?? 0) / 100),
                         Math.Min(result_sum - 1, clientCard?.max_write_bonus ?? 0)), 0));
