@@ -64,6 +64,7 @@ namespace Resto.Front.Api.SolvaniaPugin
             {
                 // Получаем пользователя, данные которого привязаны к данному счёту
                 var data = SolvaniaPugin.Storage.GetData(orderId);
+                string errorMessage = null;
 
                 // The first payment attempt for an order asks the cashier to identify the guest.
                 // Later attempts reuse the stored identifier and type but fetch the client again,
@@ -94,13 +95,13 @@ namespace Resto.Front.Api.SolvaniaPugin
                 else
                 {
                     // The fresh lookup replaces the old client. If it returns null, the check
-                    // below rejects the payment and the error message is ignored.
-                    data.client =  PaymentApi.FindClient(data.identifier, data.type, out var errorMessage);
+                    // below rejects the payment with the service's error message.
+                    data.client =  PaymentApi.FindClient(data.identifier, data.type, out errorMessage);
                 }
                 
                 if (data.client == null)
                 {
-                    throw new PaymentActionFailedException("Клиент не найден");
+                    throw new PaymentActionFailedException(errorMessage ?? "Клиент не найден");
                 }
                 
                 // Only an empty list is rejected here. A null list makes this comparison false and
@@ -203,15 +204,15 @@ namespace Resto.Front.Api.SolvaniaPugin
 
                 PluginContext.Log.Info("Max bonus: " + maxBonus.ToString());
 
-                // Rounded to whole units with banker's rounding: 152.5 becomes 152 and 153.5
-                // becomes 154.
-                var newSum = decimal.Round(maxBonus, 0);
+                // Rounded down to whole units, so the item never exceeds the maximum: 152.5
+                // becomes 152 and 153.5 becomes 153.
+                var newSum = Math.Floor(maxBonus);
                 
                 PluginContext.Log.Info("New sum: " + newSum.ToString());
                 
 
                 // With nothing to spend, the payment item is removed instead of being set to zero.
-                if (data.bonus == 0)
+                if (newSum == 0)
                 {
                     operationService.DeletePaymentItem(paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
                 }

@@ -126,6 +126,10 @@ namespace Tests
         [Fact]
         public void TransportFailureIsRetriedThenShown()
         {
+            // Refused for having no cards, the guest stays attached, so a second payment looks them up again.
+            Input.Add("phone 79990000003");
+            var order = NewOrder();
+            Host.Pay(order, Plugin.PluginName);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var connections = 0;
@@ -146,11 +150,13 @@ namespace Tests
             Settings.Default.server = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/";
 
             Assert.Null(PaymentApi.FindClient("79990000001", "phone", out var error));
+            Assert.False(Host.Pay(order, Plugin.PluginName));
 
             listener.Stop();
             Assert.NotEmpty(error);
-            Assert.Equal(Settings.Default.error_count + 1, connections);
-            Assert.Single(Output.ToString().Split('\n'), l => l.StartsWith("[Solvania] Ошибка сервера"));
+            Assert.Equal(2 * (Settings.Default.error_count + 1), connections);
+            Assert.Equal(2, Output.ToString().Split('\n').Count(l => l.StartsWith("[Solvania] Ошибка сервера")));
+            Assert.DoesNotContain("Клиент не найден", Output.ToString());
         }
 
         [Theory]
