@@ -8,8 +8,6 @@ using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Organization;
-using Resto.Front.Api.Exceptions;
-using ErrorEventArgs = System.IO.ErrorEventArgs;
 
 namespace Resto.Front.Api.SolvaniaPugin
 {
@@ -196,7 +194,6 @@ namespace Resto.Front.Api.SolvaniaPugin
             try
             {
                 var data = SolvaniaPugin.Storage.GetData(order.Id);
-                var currency = PluginContext.Operations.GetHostRestaurant().Currency;
                 
                 // This is the amount stored by CollectData, not the amount typed into the payment
                 // item.

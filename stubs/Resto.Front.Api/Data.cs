@@ -128,13 +128,8 @@ namespace Resto.Front.Api.Data.Security
 
 namespace Resto.Front.Api.Data.Organization
 {
-    public interface ICurrencySettings
-    {
-    }
-
     public interface IRestaurant
     {
-        ICurrencySettings Currency { get; }
         Guid DepartmentId { get; }
     }
 

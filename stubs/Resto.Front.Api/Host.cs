@@ -171,9 +171,8 @@ namespace Resto.Front.Api.Host
     }
 
     /// <summary>Restaurant, terminal, cashier, credentials, printer and payment context in one.</summary>
-    class Session : IRestaurant, ITerminal, ICurrencySettings, IUser, ICredentials, IPointOfSale, IReceiptPrinter, IPaymentDataContext
+    class Session : IRestaurant, ITerminal, IUser, ICredentials, IPointOfSale, IReceiptPrinter, IPaymentDataContext
     {
-        public ICurrencySettings Currency => this;
         public Guid DepartmentId { get; } = Guid.NewGuid();
         public Guid Id { get; } = Guid.NewGuid();
     }
