@@ -59,7 +59,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                              $"{restaurant.DepartmentId}" +
                              $"&terminal_id=" +
                              $"{terminal.Id}", out error);
-            if (!string.IsNullOrEmpty((error)))
+            if (!string.IsNullOrEmpty(error))
                 return null;
             return JsonConvert.DeserializeObject<ClientResponse>(ret);
         }
@@ -77,7 +77,7 @@ namespace Resto.Front.Api.SolvaniaPugin
 
             try
             {
-                var json = Newtonsoft.Json.JsonConvert.SerializeObject(request, new JsonSerializerSettings
+                var json = JsonConvert.SerializeObject(request, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore,
                     Formatting = Formatting.Indented
@@ -217,16 +217,16 @@ namespace Resto.Front.Api.SolvaniaPugin
 
             if (string.IsNullOrEmpty(error))
             {
-                var ireq = JsonConvert.DeserializeObject<InitResponse>(ret);
-                if (!string.IsNullOrEmpty(ireq?.token))
+                var initResponse = JsonConvert.DeserializeObject<InitResponse>(ret);
+                if (!string.IsNullOrEmpty(initResponse?.token))
                 {
                     // Both tokens are replaced and saved together, so the next Token read uses the
                     // new pair.
-                    Properties.Settings.Default.jwt_token = ireq.token;
-                    Properties.Settings.Default.refresh_token = ireq.refresh_token;
+                    Properties.Settings.Default.jwt_token = initResponse.token;
+                    Properties.Settings.Default.refresh_token = initResponse.refresh_token;
                     Properties.Settings.Default.Save();
 
-                    return ireq.token;
+                    return initResponse.token;
                 }
                 else
                 {
@@ -253,12 +253,12 @@ namespace Resto.Front.Api.SolvaniaPugin
 
             if (string.IsNullOrEmpty(error))
             {
-                var ireq = JsonConvert.DeserializeObject<InitResponse>(ret);
-                Properties.Settings.Default.jwt_token = ireq.token;
-                Properties.Settings.Default.refresh_token = ireq.refresh_token;
-                Properties.Settings.Default.project_id = ireq.project_id;
+                var initResponse = JsonConvert.DeserializeObject<InitResponse>(ret);
+                Properties.Settings.Default.jwt_token = initResponse.token;
+                Properties.Settings.Default.refresh_token = initResponse.refresh_token;
+                Properties.Settings.Default.project_id = initResponse.project_id;
                 Properties.Settings.Default.Save();
-                return ireq.token;
+                return initResponse.token;
             }
             else
             {
@@ -278,7 +278,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                 // ValidTo is in UTC, so it is compared with UtcNow.
                 return t.ValidTo > DateTime.UtcNow;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -329,7 +329,7 @@ namespace Resto.Front.Api.SolvaniaPugin
                 {
                     project_id = Properties.Settings.Default.project_id,
                     menu = GetMenu(PluginContext.Operations.GetActiveProducts())
-                }, $"/card-article",
+                }, "/card-article",
                 out error);
 
             if (string.IsNullOrEmpty(error))
@@ -355,9 +355,9 @@ namespace Resto.Front.Api.SolvaniaPugin
         /// <summary>
         /// Only the error is reported; the response body is discarded.
         /// </summary>
-        internal static void SendStatus(object request_new, out string error)
+        internal static void SendStatus(object request, out string error)
         {
-            POST(request_new, $"/client-cards/order-status/{Properties.Settings.Default.project_id}", out error);
+            POST(request, $"/client-cards/order-status/{Properties.Settings.Default.project_id}", out error);
         }
     }
 }
