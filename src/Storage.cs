@@ -23,13 +23,13 @@ namespace Resto.Front.Api.SolvaniaPugin
 
             string path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), filename);
 
-            if (!System.IO.File.Exists(path))
+            if (!File.Exists(path))
             {
                 data = new T();
             }
             else
             {
-                data = JsonConvert.DeserializeObject<T>(System.IO.File.ReadAllText(path));
+                data = JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
                 if (data == null)
                 {
                     data = new T();
@@ -114,7 +114,7 @@ namespace Resto.Front.Api.SolvaniaPugin
             }
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         { 
             storage.RemoveAllData();
         }
