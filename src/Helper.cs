@@ -34,8 +34,8 @@ namespace Resto.Front.Api.SolvaniaPugin
                         PluginContext.Log.Info("AddClient " + customer.phone);
                         // Matching by phone first means a returning guest is reused rather than
                         // created again.
-                        var client_old = PluginContext.Operations.TryGetClientByPhone(customer.phone, PluginContext.Operations.AuthenticateByPin("<service-pin>"));
-                        if (client_old == null)
+                        var localClient = PluginContext.Operations.TryGetClientByPhone(customer.phone, PluginContext.Operations.AuthenticateByPin("<service-pin>"));
+                        if (localClient == null)
                         {
                             var name = customer.name.Trim();
                             // A blank or whitespace-only name falls back to a default guest name.
@@ -44,15 +44,15 @@ namespace Resto.Front.Api.SolvaniaPugin
                                 name = "Гость";
                             }
 
-                            client_old =
+                            localClient =
                                 PluginContext.Operations.CreateClient(Guid.NewGuid(), name, new List<PhoneDto>()
                                     {new PhoneDto() {IsMain = true, PhoneValue = customer.phone}}, null,
                                     DateTime.Now, PluginContext.Operations.AuthenticateByPin("<service-pin>"));
                         }
 
-                        client_id = client_old.Id;
+                        client_id = localClient.Id;
                         operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId),
-                            client_old, PluginContext.Operations.AuthenticateByPin("<service-pin>"));
+                            localClient, PluginContext.Operations.AuthenticateByPin("<service-pin>"));
                     }
                     catch (Exception e)
                     {
