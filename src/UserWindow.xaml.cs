@@ -26,7 +26,6 @@ namespace Resto.Front.Api.SolvaniaPugin
         public bool? Checkout { get; set; }
         public bool Withdraw { get; set; }
         
-        Guid orderId;
         IViewManager vm;
         IOperationService os;
         IOrder _order;
@@ -101,7 +100,7 @@ namespace Resto.Front.Api.SolvaniaPugin
             }
         }
 
-      void Checkou_Button_Click(object sender, RoutedEventArgs e)
+      void Checkout_Button_Click(object sender, RoutedEventArgs e)
         {
             Checkout = true;
             Close();
@@ -172,27 +171,21 @@ namespace Resto.Front.Api.SolvaniaPugin
                 }
                 else
                 {
-                    var articleProducts = selectedArticle.article_code.Select(a =>
-                    {
-                        var product = products.FirstOrDefault(x => x.Number == a);
-                        return product;
-                    }).Where(x => x != null);
+                    var articleProducts = selectedArticle.article_code.Select(a => products.FirstOrDefault(x => x.Number == a))
+                        .Where(x => x != null);
                     
-                    var selectedArticles = articleProducts.ToList();
+                    var stampProducts = articleProducts.ToList();
                     // A single candidate is added without a chooser. If none of the article codes
                     // match an active product, the chooser gets an empty list.
-                    var products2 = selectedArticles.Count == 1 ? products.FirstOrDefault(x => x.Number == articleProducts.Select(a => a.Number).FirstOrDefault()) : vm.ShowChooserPopup("Выберите позицию для начисления штампа", selectedArticles,
-                        a =>
-                        {
-                            return a.Name;
-                        });
+                    var stampProduct = stampProducts.Count == 1 ? products.FirstOrDefault(x => x.Number == articleProducts.Select(a => a.Number).FirstOrDefault()) : vm.ShowChooserPopup("Выберите позицию для начисления штампа", stampProducts,
+                        a => a.Name);
                     
-                    if (products2 == null)
+                    if (stampProduct == null)
                     {
                         return;
                     }
                     
-                    os.AddOrderProductItem(1, products2, PluginContext.Operations.GetOrderById(this._order.Id),
+                    os.AddOrderProductItem(1, stampProduct, PluginContext.Operations.GetOrderById(this._order.Id),
                         _order.Guests.FirstOrDefault(),
                         null, os.AuthenticateByPin("PIN_PLACEHOLDER"));
                 }
